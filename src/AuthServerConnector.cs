@@ -102,7 +102,7 @@ namespace NewHQData
             {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
+                socket.LingerState = new LingerOption(false, 0);
 
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, BufferSize);
                 
@@ -671,7 +671,7 @@ namespace NewHQData
                 if (ex is SocketException)
                 {
                     SocketException socketex = ex as SocketException;
-                    if (socketex.ErrorCode == 10054)
+                    if (socketex.SocketErrorCode == SocketError.ConnectionReset)
                     {
                         this.BeginReconnect();
                         

@@ -4,7 +4,7 @@ using System.Text;
 using System.Net.Sockets;
 using System.Net;
 using System.IO;
-using BrarozaCommon;
+using KiiikCommon;
 
 
 namespace NewHQData
@@ -53,7 +53,7 @@ namespace NewHQData
             {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
+                socket.LingerState = new LingerOption(false, 0);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, BufferSize);
 
             }
@@ -355,7 +355,7 @@ namespace NewHQData
                 Directory.CreateDirectory(dataDir);
             }
             string baseDir = Path.GetFullPath(dataDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            dataDir = Path.GetFullPath(dataDir + @"\" + fileName);
+            dataDir = Path.GetFullPath(Path.Combine(dataDir, fileName));
             if (!dataDir.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
             {
                 Util.Log("文件名不在数据目录内，忽略:" + fileName);

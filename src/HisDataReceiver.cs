@@ -160,7 +160,7 @@ namespace NewHQData
                 this.socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 // Option settings for the new socket; ReceiveBuffer matches BufferSize.
                 socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
+                socket.LingerState = new LingerOption(false, 0);
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveBuffer, BufferSize);
                 Util.Log("生成socket");
             }
@@ -479,9 +479,9 @@ namespace NewHQData
                 {
 
                     SocketException sockEx = ex as SocketException;
-                    // 10054 is the Winsock code for a connection reset by the peer. Only this
-                    // error starts a reconnect; other errors just close.
-                    if (sockEx.ErrorCode == 10054)
+                    // A connection reset by the peer is the only error that
+                    // starts a reconnect; other errors just close.
+                    if (sockEx.SocketErrorCode == SocketError.ConnectionReset)
                     {
                         BeginReconnect();
                     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml;
 using System.Net;
-using BrarozaCommon;
+using KiiikCommon;
 using System.IO;
 using CodeSet;
 using plc;
@@ -91,7 +91,7 @@ namespace NewHQData
             // Every loader reads the same settings file on its own. If the file is missing, the
             // list stays empty without any error, and each login or update then fails through its
             // empty-list check.
-            string path = AppDomain.CurrentDomain.BaseDirectory + "setting\\ServerInfo.xml";
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setting", "ServerInfo.xml");
             if (!File.Exists(path))
             {
                 return;
@@ -193,7 +193,7 @@ namespace NewHQData
         private static void LoadRegServerList()
         {
             Util.Log("");
-            string path = AppDomain.CurrentDomain.BaseDirectory + "setting\\ServerInfo.xml";
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setting", "ServerInfo.xml");
             if (!File.Exists(path))
             {
                 return;
@@ -232,7 +232,7 @@ namespace NewHQData
         private static void LoadSpeciesServerList()
         {
             Util.Log("");
-            string path = AppDomain.CurrentDomain.BaseDirectory + "setting\\ServerInfo.xml";
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setting", "ServerInfo.xml");
             if (!File.Exists(path))
             {
                 return;
@@ -269,7 +269,7 @@ namespace NewHQData
         private static void LoadHistoryServers()
         {
             Util.Log("");
-            string path = AppDomain.CurrentDomain.BaseDirectory + "setting\\ServerInfo.xml";
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setting", "ServerInfo.xml");
             if (!File.Exists(path))
             {
                 return;
@@ -305,7 +305,7 @@ namespace NewHQData
         private static void LoadAutoUpdateServers()
         {
             Util.Log("");
-            string path = AppDomain.CurrentDomain.BaseDirectory + "setting\\ServerInfo.xml";
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setting", "ServerInfo.xml");
             if (!File.Exists(path))
             {
                 return;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using plc;
 using System.Threading;
-using BrarozaCommon;
+using KiiikCommon;
 
 namespace NewHQData
 {

@@ -38,7 +38,7 @@ namespace NewHQData
             {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, true);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
+                socket.LingerState = new LingerOption(false, 0);
             }
 
 			IAsyncResult result = socket.BeginConnect(ipendpoint, OnConnectCallBack, socket);           

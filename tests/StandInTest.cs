@@ -1,0 +1,72 @@
+using System.Collections.Concurrent;
+using NewHQData;
+using StandIns;
+using Xunit;
+
+// NewHQManager is static, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NewHQData.Tests
+{
+    /// <summary>
+    /// Starts the stand-in servers and NewHQManager before each test and stops them after it.
+    /// </summary>
+    public abstract class StandInTest : IDisposable
+    {
+        protected const string User = "zhangsan";
+        protected const string Password = "123456";
+        protected readonly StandInServers Servers = new StandInServers(200);
+
+        protected StandInTest()
+        {
+            Servers.Start();
+            NewHQManager.Init();
+        }
+
+        public void Dispose()
+        {
+            NewHQManager.Logout();
+            Servers.Stop();
+        }
+
+        /// <summary>
+        /// Collects what callbacks hand over, in order.
+        /// </summary>
+        protected class Replies<T>
+        {
+            readonly BlockingCollection<T> items = new BlockingCollection<T>();
+
+            public void Add(T item)
+            {
+                items.Add(item);
+            }
+
+            public T Next()
+            {
+                Assert.True(items.TryTake(out T item, 5000), "no reply within 5 s");
+                return item;
+            }
+
+            public bool Quiet(int ms)
+            {
+                return !items.TryTake(out _, ms);
+            }
+        }
+
+        protected static string LoginAuth(string user = User, string password = Password)
+        {
+            Replies<string> replies = new Replies<string>();
+            NewHQManager.LoginAuthServer((ok, o, msg) => replies.Add(ok + ":" + msg), msg => { }, msg => { }, user, password);
+            return replies.Next();
+        }
+
+        protected static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.True(condition());
+        }
+    }
+}
