@@ -139,7 +139,9 @@ namespace NewHQData
 
         public void Logout()
         {
-
+            Util.Log("退出");
+            this.isAuthed = false;
+            Close();
         }
 
         /// <summary>
@@ -819,6 +821,7 @@ namespace NewHQData
         public bool GetHistoryData(CodeInfo codeInfo, string startdate, string enddate, CommObj reqCommObj)
         {
             string senddataString = null;
+            string senddataString2 = null;
             bool reqCi = false;//是否请求过该合约的数据
             // Before loginsuccessful, no request is queued, so the request queue and reply order
             // stay aligned.
@@ -845,6 +848,7 @@ namespace NewHQData
                         {
                             //已拥有其数据，客户端无需向服务器请求。
                             Util.Log(codeInfo + "从" + startdate + "到" + enddate + "的数据已存在，无需从服务器请求。");
+                            reqCommObj.OnReceiveKLineDataCallBack(this.dataCollectionlist[i]);
                         }
                         else if (String.Compare(serverstartdate, startdate) > 0 && String.Compare(enddate, serverenddate) > 0)
                         {
@@ -855,7 +859,7 @@ namespace NewHQData
                             // The day after the held end. Example: 20200131 gives 20200201.
                             DateTime dtServerEndDate = dtServerStartDate.AddDays(1);
                             senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + startdate + ":" + serverstartdate;
-                            string senddataString2 = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + dtServerEndDate.ToString("yyyyMMdd") + ":" + enddate;
+                            senddataString2 = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + dtServerEndDate.ToString("yyyyMMdd") + ":" + enddate;
                         }
                         else if (String.Compare(serverstartdate, startdate) <= 0 && String.Compare(serverenddate, startdate) >= 0 && String.Compare(serverenddate, enddate) < 0)
                         {
@@ -885,6 +889,10 @@ namespace NewHQData
                     senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + startdate + ":" + enddate;
                 }
 
+                if (senddataString == null)
+                {
+                    return true;
+                }
                 Util.Log("开始获取历史数据 msg=" + senddataString);
                 byte[] datacontent;
 
@@ -901,6 +909,13 @@ namespace NewHQData
                     // packet when the one ahead of it finishes.
                     if (this.tosentpacketQ.Count == 1)//如果之前队列为空，则直接发送
                         this.socket.BeginSend(datacontent, 0, datacontent.Length, 0, new AsyncCallback(SendCallback), this);
+                    // The days after the held end go as a second request; SendCallback sends it
+                    // after the first.
+                    if (senddataString2 != null)
+                    {
+                        this.tosentpacketQ.Enqueue(new ToSendPacket(Encoding.Default.GetBytes(senddataString2 + "\n")));
+                        this.tosentHisDataInfo.Enqueue(new ToSendHisDataInfoPacket(codeInfo, startdate, enddate, reqCommObj));
+                    }
                 }
                 catch (Exception ex)
                 {

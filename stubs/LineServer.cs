@@ -84,6 +84,11 @@ namespace StandIns
             }
         }
 
+        public int OpenConnections
+        {
+            get { return Connections().Count; }
+        }
+
         protected List<Connection> Connections()
         {
             lock (connections)

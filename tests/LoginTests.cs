@@ -1,3 +1,6 @@
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using plc;
 using Xunit;
 
@@ -12,6 +15,68 @@ namespace NewHQData.Tests
             bool ret = NewHQManager.LoginAuthServer((ok, o, msg) => reply = ok + ":" + msg, null, null, User, "");
             Assert.False(ret);
             Assert.Equal("False:登录错误：请输入密码", reply);
+        }
+
+        [Fact]
+        public void LoginKeepsWhatTheServerSent()
+        {
+            Assert.Equal("True:用户验证成功!", LoginAuth());
+            Assert.True(NewHQManager.IsAuthed());
+            Assert.Equal(User, NewHQManager.GetUsername());
+            Assert.Equal("张三", NewHQManager.GetNickName());
+            Assert.Equal("13800000001", NewHQManager.Mobile);
+            Assert.True(Servers.Auth.TokenMatches(User, NewHQManager.Token));
+        }
+
+        [Fact]
+        public void WrongPasswordOrNoServerCallsBackFalse()
+        {
+            Assert.Equal("False:用户名或密码错误", LoginAuth(User, "wrong"));
+            Assert.False(NewHQManager.IsAuthed());
+            WaitFor(() => Servers.Auth.OpenConnections == 0);
+
+            Servers.Auth.Stop();
+            Assert.StartsWith("False:", LoginAuth());
+        }
+
+        [Fact]
+        public void SecondLoginElsewhereKicksOut()
+        {
+            Replies<string> kicked = new Replies<string>();
+            Replies<string> login = new Replies<string>();
+            NewHQManager.LoginAuthServer((ok, o, msg) => login.Add(ok + ":" + msg), msg => { },
+                msg => kicked.Add(msg + "|" + NewHQManager.GetUsername()), User, Password);
+            Assert.Equal("True:用户验证成功!", login.Next());
+
+            using TcpClient other = new TcpClient("127.0.0.1", Servers.Auth.Port);
+            string md5 = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(Password)));
+            other.GetStream().Write(Encoding.UTF8.GetBytes("login " + User + ":" + md5 + "\n"));
+
+            // The library has logged out, name cleared, before it tells the caller.
+            Assert.Equal("您的账号已在别处登录|", kicked.Next());
+            Assert.False(NewHQManager.IsAuthed());
+        }
+
+        [Fact]
+        public void LogoutClosesConnectionsAndTellsPlugins()
+        {
+            Replies<string> told = new Replies<string>();
+            API.LoadPlugin((code, param) => told.Add(code + ":" + param[0]));
+            LoginAuth();
+            Replies<bool> history = new Replies<bool>();
+            Replies<bool> front = new Replies<bool>();
+            NewHQManager.LoginHistoryServer((ok, o, msg) => history.Add(ok), User, NewHQManager.Token);
+            NewHQManager.LoginHQFrontServer((ok, o, msg) => front.Add(ok), User);
+            Assert.True(history.Next());
+            Assert.True(front.Next());
+
+            NewHQManager.Logout();
+
+            Assert.Equal("2:" + User, told.Next());
+            Assert.Equal("", NewHQManager.GetUsername());
+            Assert.False(NewHQManager.IsAuthed());
+            Assert.False(NewHQManager.GetHistoryData(API.GetCodeInfo2("IF2612", "CFFEX"), "20261001", "20261031", new CommObj()));
+            WaitFor(() => Servers.Auth.OpenConnections + Servers.History.OpenConnections + Servers.Front.OpenConnections == 0);
         }
     }
 }
