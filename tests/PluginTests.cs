@@ -33,7 +33,7 @@ namespace NewHQData.Tests
         [Fact]
         public void ScreenshotIsThePlaceholderPicture()
         {
-            string png = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "stubdata", "screenshot.png")));
+            string png = Convert.ToBase64String(File.ReadAllBytes(StubData("screenshot.png")));
             Assert.Equal("3|MACross|" + png, Ask(cb => NewHQManager.GetPluginScreenshot("MACross", 3, User, cb)));
         }
 
@@ -71,7 +71,7 @@ namespace NewHQData.Tests
             NewHQManager.ReqDownloadPluginRights("MACross", onRights);
             Assert.Equal("MACross:True", rights.Next());
             NewHQManager.DownloadPlugin("MACross", onDownload);
-            string content = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "stubdata", "plugins", "MACross.plugin")));
+            string content = Convert.ToBase64String(File.ReadAllBytes(StubData("plugins/MACross.plugin")));
             Assert.Equal("MACross:" + content + ":" + content.Length + ":" + content.Length, download.Next());
         }
     }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using NewHQData;
+using plc;
 using StandIns;
 using Xunit;
 
@@ -15,10 +16,14 @@ namespace NewHQData.Tests
     {
         protected const string User = "zhangsan";
         protected const string Password = "123456";
-        protected readonly StandInServers Servers = new StandInServers(200);
+        protected readonly StandInServers Servers;
 
-        protected StandInTest()
+        protected StandInTest(int tickIntervalMs = 200)
         {
+            // The tests block while they wait for callbacks; on two cores that would starve the
+            // pool threads that the sockets and the stand-ins' timer run on.
+            ThreadPool.SetMinThreads(16, 16);
+            Servers = new StandInServers(tickIntervalMs);
             Servers.Start();
             NewHQManager.Init();
         }
@@ -51,6 +56,36 @@ namespace NewHQData.Tests
             {
                 return !items.TryTake(out _, ms);
             }
+        }
+
+        /// <summary>
+        /// A caller's CommObj that keeps what it receives.
+        /// </summary>
+        protected class Collector : CommObj
+        {
+            public readonly Replies<RealData> Quotes = new Replies<RealData>();
+            public readonly Replies<FenShiDataPacket> Fenshi = new Replies<FenShiDataPacket>();
+            public readonly Replies<KLineDataPacket> Bars = new Replies<KLineDataPacket>();
+
+            public override void OnReceiveSnapShotOrUpdateCallBack(RealData data)
+            {
+                Quotes.Add(data);
+            }
+
+            public override void OnReceiveFenshiDataCallBack(FenShiDataPacket packet)
+            {
+                Fenshi.Add(packet);
+            }
+
+            public override void OnReceiveKLineDataCallBack(KLineDataPacket packet)
+            {
+                Bars.Add(packet);
+            }
+        }
+
+        protected static string StubData(string name)
+        {
+            return Path.Combine(AppContext.BaseDirectory, "stubdata", name);
         }
 
         protected static string LoginAuth(string user = User, string password = Password)
