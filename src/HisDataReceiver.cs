@@ -909,12 +909,14 @@ namespace NewHQData
                     // packet when the one ahead of it finishes.
                     if (this.tosentpacketQ.Count == 1)//如果之前队列为空，则直接发送
                         this.socket.BeginSend(datacontent, 0, datacontent.Length, 0, new AsyncCallback(SendCallback), this);
-                    // The days after the held end go as a second request; SendCallback sends it
-                    // after the first.
+                    // The days after the held end go as a second request, sent like the first.
                     if (senddataString2 != null)
                     {
-                        this.tosentpacketQ.Enqueue(new ToSendPacket(Encoding.Default.GetBytes(senddataString2 + "\n")));
+                        byte[] datacontent2 = Encoding.Default.GetBytes(senddataString2 + "\n");
+                        this.tosentpacketQ.Enqueue(new ToSendPacket(datacontent2));
                         this.tosentHisDataInfo.Enqueue(new ToSendHisDataInfoPacket(codeInfo, startdate, enddate, reqCommObj));
+                        if (this.tosentpacketQ.Count == 1)
+                            this.socket.BeginSend(datacontent2, 0, datacontent2.Length, 0, new AsyncCallback(SendCallback), this);
                     }
                 }
                 catch (Exception ex)

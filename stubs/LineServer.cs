@@ -111,7 +111,7 @@ namespace StandIns
                     new Thread(() => ReadLoop(c)) { IsBackground = true }.Start();
                 }
             }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
             {
                 // The listener was stopped.
             }
