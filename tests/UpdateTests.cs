@@ -1,0 +1,39 @@
+using Xunit;
+
+namespace NewHQData.Tests
+{
+    public class UpdateTests : StandInTest
+    {
+        [Fact]
+        public void OlderVersionDownloadsTheFiles()
+        {
+            string dataDir = Path.Combine(AppContext.BaseDirectory, "data");
+            string[] names = Directory.GetFiles(StubData("update")).Select(Path.GetFileName).ToArray();
+            foreach (string name in names)
+            {
+                File.Delete(Path.Combine(dataDir, name));
+            }
+            Replies<string> replies = new Replies<string>();
+            Assert.True(NewHQManager.TryUpdate((result, o, msg) => replies.Add(result + ":" + msg), "2.0.0"));
+            string reply = replies.Next();
+            Assert.StartsWith("0:下载更新包", reply);
+            while (reply.StartsWith("0:"))
+            {
+                reply = replies.Next();
+            }
+            Assert.Equal("1:发现更新包，需要更新", reply);
+            foreach (string name in names)
+            {
+                Assert.Equal(File.ReadAllBytes(StubData("update/" + name)), File.ReadAllBytes(Path.Combine(dataDir, name)));
+            }
+        }
+
+        [Fact]
+        public void CurrentVersionNeedsNoUpdate()
+        {
+            Replies<string> replies = new Replies<string>();
+            NewHQManager.TryUpdate((result, o, msg) => replies.Add(result + ":" + msg), "2.1.0");
+            Assert.Equal("2:无需更新", replies.Next());
+        }
+    }
+}
