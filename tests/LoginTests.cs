@@ -1,6 +1,4 @@
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
 using plc;
 using Xunit;
 
@@ -48,9 +46,7 @@ namespace NewHQData.Tests
                 msg => kicked.Add(msg + "|" + NewHQManager.GetUsername()), User, Password);
             Assert.Equal("True:用户验证成功!", login.Next());
 
-            using TcpClient other = new TcpClient("127.0.0.1", Servers.Auth.Port);
-            string md5 = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(Password)));
-            other.GetStream().Write(Encoding.UTF8.GetBytes("login " + User + ":" + md5 + "\n"));
+            using TcpClient other = LoginElsewhere();
 
             // The library has logged out, name cleared, before it tells the caller.
             Assert.Equal("您的账号已在别处登录|", kicked.Next());

@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
 using CodeSet;
 using plc;
 using Xunit;
@@ -129,9 +127,7 @@ namespace NewHQData.Tests
         public void FrontLoginWithAStaleTokenFails()
         {
             // A login elsewhere gives the user a new token, so the one held here is stale.
-            using TcpClient other = new TcpClient("127.0.0.1", Servers.Auth.Port);
-            string md5 = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(Password)));
-            other.GetStream().Write(Encoding.UTF8.GetBytes("login " + User + ":" + md5 + "\n"));
+            using TcpClient other = LoginElsewhere();
             WaitFor(() => !NewHQManager.IsAuthed());
 
             Assert.Equal("False:令牌无效，请重新登录", LoginFront());

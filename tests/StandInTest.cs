@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using NewHQData;
 using plc;
 using StandIns;
@@ -93,6 +96,17 @@ namespace NewHQData.Tests
             Replies<string> replies = new Replies<string>();
             NewHQManager.LoginAuthServer((ok, o, msg) => replies.Add(ok + ":" + msg), msg => { }, msg => { }, user, password);
             return replies.Next();
+        }
+
+        /// <summary>
+        /// Logs the same user in to the auth stand-in on a connection of the test's own.
+        /// </summary>
+        protected TcpClient LoginElsewhere()
+        {
+            TcpClient other = new TcpClient("127.0.0.1", Servers.Auth.Port);
+            string md5 = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(Password)));
+            other.GetStream().Write(Encoding.UTF8.GetBytes("login " + User + ":" + md5 + "\n"));
+            return other;
         }
 
         protected static void WaitFor(Func<bool> condition)
