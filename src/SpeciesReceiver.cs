@@ -39,7 +39,8 @@ namespace NewHQData
 
                     byte[] buffer = new byte[BufferSize];
                     StringBuilder sb = new StringBuilder();
-                    while (sb.ToString().IndexOf('\n') == -1)
+                    string received = "";
+                    while (received.IndexOf('\n') == -1)
                     {
                         int count = socket.Receive(buffer);
                         if (count <= 0)
@@ -47,8 +48,9 @@ namespace NewHQData
                             throw new Exception("品种服务器断开连接");
                         }
                         sb.Append(Encoding.Default.GetString(buffer, 0, count));
+                        received = sb.ToString();
                     }
-                    string command = sb.ToString().Substring(0, sb.ToString().IndexOf('\n'));
+                    string command = received.Substring(0, received.IndexOf('\n'));
                     if (!command.StartsWith("codeinfo "))
                     {
                         throw new Exception("无法解析的合约列表:" + command);
