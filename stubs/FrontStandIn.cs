@@ -1,6 +1,7 @@
 // Stands in for the quote front server. It replays stubs/data/ticks.txt
 // (code|exchange|yyyyMMdd HH:mm:ss|price|volume): at start the first tick of each contract is
-// out, then one more of each every interval. Quotes and time-share points are computed from the
+// out, then one more of each every interval; once every tick is out, the replay starts over from
+// each contract's first tick, as a new day. Quotes and time-share points are computed from the
 // ticks that are out; the wire format is the one at the top of src/RealHQClientApp.cs.
 using System.Globalization;
 
@@ -60,14 +61,15 @@ namespace StandIns
         }
 
         /// <summary>
-        /// Puts out one more tick of each contract and pushes the new quotes to their subscribers.
+        /// Puts out one more tick of each contract, or the first again once all are out, and pushes
+        /// the new quotes to their subscribers.
         /// </summary>
-        void Release(object state)
+        public void Release(object state)
         {
             List<string> ticked;
             lock (ticks)
             {
-                outCount++;
+                outCount = outCount < ticks.Values.Max(t => t.Count) ? outCount + 1 : 1;
                 ticked = ticks.Where(t => t.Value.Count >= outCount).Select(t => t.Key).ToList();
             }
             foreach (Connection c in Connections())

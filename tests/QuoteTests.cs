@@ -136,8 +136,8 @@ namespace NewHQData.Tests
 
     public class FenshiTests : FrontTest
     {
-        // Ticks come out fast, so the whole day is out before the request.
-        public FenshiTests() : base(10)
+        // The replay stands still until the test puts the whole day out before the request.
+        public FenshiTests() : base(Timeout.Infinite)
         {
             LoginAuth();
         }
@@ -146,7 +146,10 @@ namespace NewHQData.Tests
         public void FenshiGivesMinutePoints()
         {
             LoginFront();
-            Thread.Sleep(500);
+            for (int i = 1; i < Ticks(IF).Count; i++)
+            {
+                Servers.Front.Release(null);
+            }
             Collector c = new Collector();
             NewHQManager.RequestFenshi(IF, c);
             FenShiDataPacket p = c.Fenshi.Next();

@@ -8,11 +8,11 @@ namespace NewHQData.Tests
         public void OlderVersionDownloadsTheFiles()
         {
             string dataDir = Path.Combine(AppContext.BaseDirectory, "data");
-            string[] names = Directory.GetFiles(StubData("update")).Select(Path.GetFileName).ToArray();
-            foreach (string name in names)
+            if (Directory.Exists(dataDir))
             {
-                File.Delete(Path.Combine(dataDir, name));
+                Directory.Delete(dataDir, true);
             }
+            string[] names = Directory.GetFiles(StubData("update")).Select(Path.GetFileName).ToArray();
             Replies<string> replies = new Replies<string>();
             Assert.True(NewHQManager.TryUpdate((result, o, msg) => replies.Add(result + ":" + msg), "2.0.0"));
             string reply = replies.Next();
