@@ -68,8 +68,12 @@ namespace NewHQData
 
 
         private object receiveLockObj = new object();
+        //发送队列的锁
+        private object sendLockObj = new object();
         byte[] buffer = new byte[BufferSize];
         StringBuilder sb = new StringBuilder();
+        //keeps the bytes of a character split between two reads until the rest arrives
+        Decoder decoder = Encoding.Default.GetDecoder();
 
         byte[] sendBuffer = new byte[SendBufferSize];
 
@@ -132,6 +136,9 @@ namespace NewHQData
             {
                 client.EndConnect(iar);
                 isClosed = false;
+                //what an earlier connection left half received does not belong to this one
+                sb.Clear();
+                decoder.Reset();
                 this.tosentpacketQ = new Queue<ToSendPacket>();
                 //发送登陆信息
                 SendData("login " + Username + ":" + Password);
@@ -161,8 +168,9 @@ namespace NewHQData
             byte[] sendContent = Encoding.Default.GetBytes(msg + "\n");
             try
             {
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
-                this.socket.BeginSend(
+                bool sendNow = this.EnqueueToSend(sendContent);
+                if (sendNow)
+                    this.socket.BeginSend(
                          sendContent, 0, sendContent.Length, SocketFlags.None,
                               new AsyncCallback(SendCallback), this
                                   );
@@ -190,13 +198,14 @@ namespace NewHQData
             try
             {
                 Util.Log("调用之前tosentpacketlength 长度为:" + tosentpacketQ.Count);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
+                bool sendNow = this.EnqueueToSend(sendContent);
                 Util.Log("调用之后tosentpacketlength 长度为:" + tosentpacketQ.Count);
                 if (sendcallbackfunction == null)
                 {
                     sendcallbackfunction = new AsyncCallback(SendCallback);
                 }
-                this.socket.BeginSend(
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             sendcallbackfunction, this
                                 );
@@ -221,13 +230,14 @@ namespace NewHQData
             try
             {
                 Util.Log("调用之前tosentpacketlength 长度为:" + tosentpacketQ.Count);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
+                bool sendNow = this.EnqueueToSend(sendContent);
                 Util.Log("调用之后tosentpacketlength 长度为:" + tosentpacketQ.Count);
                 if (sendcallbackfunction == null)
                 {
                     sendcallbackfunction = new AsyncCallback(SendCallback);
                 }
-                this.socket.BeginSend(
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             sendcallbackfunction, this
                                 );
@@ -253,13 +263,14 @@ namespace NewHQData
             try
             {
                 Util.Log("调用之前tosentpacketlength 长度为:" + tosentpacketQ.Count);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
+                bool sendNow = this.EnqueueToSend(sendContent);
                 Util.Log("调用之后tosentpacketlength 长度为:" + tosentpacketQ.Count);
                 if (sendcallbackfunction == null)
                 {
                     sendcallbackfunction = new AsyncCallback(SendCallback);
                 }
-                this.socket.BeginSend(
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             sendcallbackfunction, this
                                 );
@@ -287,13 +298,14 @@ namespace NewHQData
             try
             {
                 Util.Log("调用之前tosentpacketlength 长度为:" + tosentpacketQ.Count);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
+                bool sendNow = this.EnqueueToSend(sendContent);
                 Util.Log("调用之后tosentpacketlength 长度为:" + tosentpacketQ.Count);
                 if (sendcallbackfunction == null)
                 {
                     sendcallbackfunction = new AsyncCallback(SendCallback);
                 }
-                this.socket.BeginSend(
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             sendcallbackfunction, this
                                 );
@@ -319,13 +331,14 @@ namespace NewHQData
             try
             {
                 Util.Log("调用之前tosentpacketlength 长度为:" + tosentpacketQ.Count);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
+                bool sendNow = this.EnqueueToSend(sendContent);
                 Util.Log("调用之后tosentpacketlength 长度为:" + tosentpacketQ.Count);
                 if (sendcallbackfunction == null)
                 {
                     sendcallbackfunction = new AsyncCallback(SendCallback);
                 }
-                this.socket.BeginSend(
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             sendcallbackfunction, this
                                 );
@@ -353,13 +366,14 @@ namespace NewHQData
             try
             {
                 Util.Log("调用之前tosentpacketlength 长度为:" + tosentpacketQ.Count);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
+                bool sendNow = this.EnqueueToSend(sendContent);
                 Util.Log("调用之后tosentpacketlength 长度为:" + tosentpacketQ.Count);
                 if (sendcallbackfunction == null)
                 {
                     sendcallbackfunction = new AsyncCallback(SendCallback);
                 }
-                this.socket.BeginSend(
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             sendcallbackfunction, this
                                 );
@@ -374,18 +388,32 @@ namespace NewHQData
             }
         }
 
+        /// <summary>
+        /// 加入发送队列。Returns true when nothing else is being sent, so the caller sends the
+        /// packet now; otherwise SendCallback sends it when the packets ahead of it are out.
+        /// </summary>
+        private bool EnqueueToSend(byte[] sendContent)
+        {
+            lock (sendLockObj)
+            {
+                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
+                return this.tosentpacketQ.Count == 1;
+            }
+        }
+
         private void SendData(string msg, AsyncCallback sendcallbackfunction = null)
         {
             Util.Log(this + " msg=" + (msg.StartsWith("login ") ? "login ***" : msg));
             byte[] sendContent = Encoding.Default.GetBytes(msg + "\n");
             try
             {
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
+                bool sendNow = this.EnqueueToSend(sendContent);
                 if (sendcallbackfunction == null)
                 {
                     sendcallbackfunction = new AsyncCallback(SendCallback);
                 }
-                this.socket.BeginSend(
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             sendcallbackfunction, this
                                 );
@@ -460,41 +488,44 @@ namespace NewHQData
                     return;
                 }
 
-                ToSendPacket currentpacket = tosentpacketQ.Peek();
-                Util.Log("总共需要发送:" + currentpacket.content.Length + "字节的数据");
-                //如果到达了最后
-                if (count == currentpacket.content.Length - currentpacket.sentIndex)
+                lock (sendLockObj)
                 {
-                    Util.Log("成功发送了:" + count + " 字节的数据到" + this);
-                    this.tosentpacketQ.Dequeue();
-                    //检查是否还有数据要发送
-                    if (tosentpacketQ.Count != 0)
+                    ToSendPacket currentpacket = tosentpacketQ.Peek();
+                    Util.Log("总共需要发送:" + currentpacket.content.Length + "字节的数据");
+                    //如果到达了最后
+                    if (count == currentpacket.content.Length - currentpacket.sentIndex)
                     {
-                        currentpacket = tosentpacketQ.Peek();
-                        //如果发送失败
-                        if (!this.SendDataFromTo(currentpacket.content, 0,
+                        Util.Log("成功发送了:" + count + " 字节的数据到" + this);
+                        this.tosentpacketQ.Dequeue();
+                        //检查是否还有数据要发送
+                        if (tosentpacketQ.Count != 0)
+                        {
+                            currentpacket = tosentpacketQ.Peek();
+                            //如果发送失败
+                            if (!this.SendDataFromTo(currentpacket.content, 0,
+                                new AsyncCallback(SendCallback)))
+                            {
+                                throw new Exception("发送数据错误");
+                            }
+                        }
+                    }
+                    else
+                    {
+                        if (count < 0)
+                        {
+                            Util.Log("异步发送了数据 错误，发送的字节数为:" + count);
+                            this.Close();
+                            return;
+                        }
+
+                        currentpacket.sentIndex += count;
+                        Util.Log("成功发送了:" + count + " 字节的数据到" + this + " 总共发送了:" + currentpacket.sentIndex + "字节的数据");
+                        //发送对应的数据
+                        if (!this.SendDataFromTo(currentpacket.content, currentpacket.sentIndex,
                             new AsyncCallback(SendCallback)))
                         {
                             throw new Exception("发送数据错误");
                         }
-                    }
-                }
-                else
-                {
-                    if (count < 0)
-                    {
-                        Util.Log("异步发送了数据 错误，发送的字节数为:" + count);
-                        this.Close();
-                        return;
-                    }
-
-                    currentpacket.sentIndex += count;
-                    Util.Log("成功发送了:" + count + " 字节的数据到" + this + " 总共发送了:" + currentpacket.sentIndex + "字节的数据");
-                    //发送对应的数据
-                    if (!this.SendDataFromTo(currentpacket.content, currentpacket.sentIndex,
-                        new AsyncCallback(SendCallback)))
-                    {
-                        throw new Exception("发送数据错误");
                     }
                 }
             }
@@ -503,7 +534,7 @@ namespace NewHQData
                 Util.Log("excpetion ex=" + ex.Message);
                 Util.Log(ex.StackTrace);
                 //关闭socket
-                this.Close();
+                this.Close(false);
                 //回调通知
                 if (authServerDisconnectCallBack != null)
                 {
@@ -601,7 +632,7 @@ namespace NewHQData
                 Util.Log("remote=" + this + " exception" + ex.Message);
                 Util.Log(ex.StackTrace);
                 Util.Log("连接已经断开:" + this);
-                this.Close();
+                this.Close(false);
                 //回调通知
                 if (authServerDisconnectCallBack != null)
                 {
@@ -637,7 +668,9 @@ namespace NewHQData
                 Util.Log(this + " 此次读取到了" + count + "字节");
                 if (count > 0)
                 {
-                    string strTemp = Encoding.Default.GetString(this.buffer, 0, count);
+                    char[] chars = new char[decoder.GetCharCount(this.buffer, 0, count)];
+                    decoder.GetChars(this.buffer, 0, count, chars, 0);
+                    string strTemp = new string(chars);
                     Util.Log("此次读取到的内容为:" + strTemp);
                     Util.Log("之前的SB的长度为:" + sb.ToString().Length);
                     sb.Append(strTemp);
@@ -658,7 +691,7 @@ namespace NewHQData
                 Util.Log(this + " exception:" + ex.Message);
                 Util.Log(ex.StackTrace);
                 Util.Log(this + "连接已经断开");
-                this.Close();
+                this.Close(false);
                 //回调通知
                 if (authServerDisconnectCallBack != null)
                 {
@@ -1150,8 +1183,9 @@ namespace NewHQData
             byte[] sendContent = Encoding.Default.GetBytes(msg + "\n");
             try
             {
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
-                this.socket.BeginSend(
+                bool sendNow = this.EnqueueToSend(sendContent);
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             new AsyncCallback(SendCallback), this
                                 );
@@ -1178,8 +1212,9 @@ namespace NewHQData
             this.pluginRightsCallBack = aPluginRightsCallBack;
             try
             {
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
-                this.socket.BeginSend(
+                bool sendNow = this.EnqueueToSend(sendContent);
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             new AsyncCallback(SendCallback), this
                                 );
@@ -1218,8 +1253,9 @@ namespace NewHQData
 
             try
             {
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
-                this.socket.BeginSend(
+                bool sendNow = this.EnqueueToSend(sendContent);
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             new AsyncCallback(SendCallback), this
                                 );
@@ -1262,8 +1298,9 @@ namespace NewHQData
             try
             {
                 Util.Log("kangzhangDieInfo 发送内容为" + msg);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
-                this.socket.BeginSend(
+                bool sendNow = this.EnqueueToSend(sendContent);
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             new AsyncCallback(SendCallback), this
                                 );
@@ -1311,8 +1348,9 @@ namespace NewHQData
             try
             {
                 Util.Log("yuceinfo 发送内容为" + msg);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
-                this.socket.BeginSend(
+                bool sendNow = this.EnqueueToSend(sendContent);
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             new AsyncCallback(SendCallback), this
                                 );
@@ -1345,8 +1383,9 @@ namespace NewHQData
             try
             {
                 Util.Log("yingjia 发送内容为" + msg);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
-                this.socket.BeginSend(
+                bool sendNow = this.EnqueueToSend(sendContent);
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             new AsyncCallback(SendCallback), this
                                 );
@@ -1376,8 +1415,9 @@ namespace NewHQData
             try
             {
                 Util.Log("user 发送内容为" + msg);
-                this.tosentpacketQ.Enqueue(new ToSendPacket(sendContent));
-                this.socket.BeginSend(
+                bool sendNow = this.EnqueueToSend(sendContent);
+                if (sendNow)
+                    this.socket.BeginSend(
                        sendContent, 0, sendContent.Length, SocketFlags.None,
                             new AsyncCallback(SendCallback), this
                                 );

@@ -698,7 +698,7 @@ namespace NewHQData
                     Module md = sf.GetMethod().Module;
                     if (md.ToString().Equals("KChat.dll"))
                     {
-                        return password;
+                        return token;
                     }
                 }
             }

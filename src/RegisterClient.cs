@@ -17,6 +17,8 @@ namespace NewHQData
         byte[] buffer = new byte[BufferSize];
         Queue<int> tosentpacketlength = new Queue<int>();
         StringBuilder sb = new 	StringBuilder();
+        //keeps the bytes of a character split between two reads until the rest arrives
+        Decoder decoder = Encoding.Default.GetDecoder();
         object lockobject = new object();
         List<string> cachedSendList = new List<string>();
 		NewHQManager.RegFeedbackCallBack regResultFunc = null;
@@ -46,8 +48,33 @@ namespace NewHQData
 		}
 		void ConnectTimeOut()
 		{
-			regResultFunc(false, null, "与注册服务器连接超时");
+			ConnectFailed("与注册服务器连接超时");
 		}
+        /// <summary>
+        /// 连接失败: drops the requests that waited for the connection, with the socket, and
+        /// tells the caller of each one why.
+        /// </summary>
+        void ConnectFailed(string msg)
+        {
+            List<string> failedList;
+            lock (this.lockobject)
+            {
+                failedList = new List<string>(cachedSendList);
+                cachedSendList.Clear();
+            }
+            Close();
+            foreach (string command in failedList)
+            {
+                if (command.StartsWith("verifyaccount "))
+                    UserExistFunc?.Invoke(false, null, msg);
+                else if (command.StartsWith("verifysmscode "))
+                    MessExistFunc?.Invoke(false, null, msg);
+                else if (command.StartsWith("resetpwd "))
+                    PassExistFunc?.Invoke(false, null, msg);
+                else
+                    regResultFunc?.Invoke(false, null, msg);
+            }
+        }
 		void OnConnectCallBack(IAsyncResult iar)
 		{
 			Socket socket = (Socket)iar.AsyncState;
@@ -56,13 +83,19 @@ namespace NewHQData
 				socket.EndConnect(iar);
                 Util.Log("与注册服务器连接成功");
 				isClosed = false;
+                sb.Clear();
+                decoder.Reset();
+                //one receive loop for the connection, started here
+                BeginReceivePacket();
                 SendCachedListContent();
 			}
 			catch(Exception ex)
 			{
 				Util.Log("exception:" + ex.Message);
 				Util.Log(ex.StackTrace);
-				regResultFunc(false, null, "注册失败:" + ex.Message);
+				//a connect that timed out was closed and reported already
+				if (socket == this.socket)
+					ConnectFailed("注册失败:" + ex.Message);
 			}
                 
 		}
@@ -107,7 +140,11 @@ namespace NewHQData
                     Close();
                     return;
                 }
-                int totalsendsize = tosentpacketlength.Dequeue();
+                int totalsendsize;
+                lock (this.lockobject)
+                {
+                    totalsendsize = tosentpacketlength.Dequeue();
+                }
                 if (datasentsize != totalsendsize)
                 {
                     Util.Log("异步发送了数据 错误，发送的字节数为:" + datasentsize + " 不等于应该发送到字节数:" + totalsendsize); 
@@ -115,13 +152,12 @@ namespace NewHQData
                     return;
                 }
                 Util.Log("成功发送了:" + totalsendsize + " 字节的数据到" + this);
-				BeginReceivePacket();
 			}
 			catch(Exception ex)
 			{
 				Util.Log("excpetion ex=" + ex.Message);
 				Util.Log(ex.StackTrace);
-				if (socket.Connected == false)
+				if (socket != null && socket.Connected == false)
 				{
 					Util.Log(this + "连接已经断开");                 
 					Close();
@@ -193,7 +229,9 @@ namespace NewHQData
                 Util.Log(this + " 此次读取到了" + readBytesCount + "字节");
                 if (readBytesCount > 0)
                 {
-					sb.Append(Encoding.Default.GetString(buffer, 0, readBytesCount));//加入缓冲区 
+					char[] chars = new char[decoder.GetCharCount(buffer, 0, readBytesCount)];
+					decoder.GetChars(buffer, 0, readBytesCount, chars, 0);
+					sb.Append(chars);//加入缓冲区 
                     Util.Log(this + " 往SB中添加了" + readBytesCount + "字节");
                     if(this.ParseData(sb.ToString()))
                         this.BeginReceivePacket();
@@ -208,10 +246,12 @@ namespace NewHQData
 			{
 				Util.Log(this + " exception:" + ex.Message);
 				Util.Log(ex.StackTrace);
-				if (socket.Connected == false)
+				// Connected still says true after the server closes the connection (a read of
+				// 0 bytes), so that case closes too.
+				if (socket != null && (socket.Connected == false || !(ex is SocketException)))
 				{
 					Util.Log(this + "连接已经断开");
-                   regResultFunc(false, 1, "注册失败:与注册服务器连接断开");
+                   regResultFunc?.Invoke(false, 1, "注册失败:与注册服务器连接断开");
 					Close();
 				}
 			}
@@ -494,15 +534,18 @@ namespace NewHQData
         private void SendCachedListContent()
         {
             string command = "";
-            if (cachedSendList.Count == 0)
-                return;
             lock (this.lockobject)
             {
-                command = cachedSendList[0];
-                cachedSendList.RemoveAt(0);
+                //before the connect completes nothing is sent; OnConnectCallBack sends what waits.
+                //Sending under the lock keeps the commands in the order they came.
+                while (cachedSendList.Count != 0 && !isClosed)
+                {
+                    command = cachedSendList[0];
+                    cachedSendList.RemoveAt(0);
+                    Util.Log("开始发送数据 " + command.Split(' ')[0]);
+                    this.SendData(command);
+                }
             }
-            Util.Log("开始发送数据 " + command.Split(' ')[0]);
-            this.SendData(command);
         }
 	}
 }

@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using System.Text;
 using plc;
 using Xunit;
 
@@ -35,6 +36,25 @@ namespace NewHQData.Tests
 
             Servers.Auth.Stop();
             Assert.StartsWith("False:", LoginAuth());
+        }
+
+        [Fact]
+        public void ReadsSplitInACharacterAndNothingLeftFromADroppedConnection()
+        {
+            Servers.Auth.Stop();
+            // The server drops the connection halfway through a line.
+            ServeOnce(Servers.Auth.Port, Encoding.UTF8.GetBytes("plugininfo 半"));
+            Replies<string> dropped = new Replies<string>();
+            NewHQManager.LoginAuthServer((ok, o, msg) => { }, dropped.Add, msg => { }, User, Password);
+            Assert.Equal("连接断开", dropped.Next());
+
+            // The next login's reply comes in two reads, split inside a character.
+            string head = "loginsuccessful host=127.0.0.1:17006&rights=&token=t&username=zhangsan&nickname=";
+            byte[] reply = Encoding.UTF8.GetBytes(head + "张三&mobile=13800000001\n");
+            int split = Encoding.UTF8.GetByteCount(head) + 1;
+            ServeOnce(Servers.Auth.Port, reply[..split], reply[split..]);
+            Assert.Equal("True:用户验证成功!", LoginAuth());
+            Assert.Equal("张三", NewHQManager.GetNickName());
         }
 
         [Fact]

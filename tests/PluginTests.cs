@@ -28,6 +28,14 @@ namespace NewHQData.Tests
             Assert.Equal("GridTrader|2|网格交易助手|4.5;MACross|1|均线交叉信号提示|0.0", Ask(cb => NewHQManager.GetPluginRank(0, 2, cb)));
 
             Assert.Equal("GridTrader|2|网格交易助手|4.5", Ask(cb => NewHQManager.SearchPluginInfo("网格", cb)));
+
+            // Requests made together go out once each.
+            Parallel.For(0, 20, i => NewHQManager.GetPluginInfo(1, 1, 5, replies.Add));
+            for (int i = 0; i < 20; i++)
+            {
+                Assert.Equal("VolumeBar|1|成交量柱状图|0.0", replies.Next());
+            }
+            Assert.True(replies.Quiet(300));
         }
 
         [Fact]

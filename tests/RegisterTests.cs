@@ -49,10 +49,40 @@ namespace NewHQData.Tests
         [Fact]
         public void AccountCheck()
         {
+            // The second check comes while the connection is still being made.
+            NewHQManager.GetVerifyAccount(User, Reply);
+            NewHQManager.GetVerifyAccount("nobody", Reply);
+            Assert.Equal("True:" + User, replies.Next());
+            Assert.Equal("False:nobody:用户不存在", replies.Next());
+
+            // Checks one after the other share one receive loop.
+            for (int i = 0; i < 100; i++)
+            {
+                NewHQManager.GetVerifyAccount(i % 2 == 0 ? User : "nobody", Reply);
+            }
+            for (int i = 0; i < 100; i++)
+            {
+                Assert.Equal(i % 2 == 0 ? "True:" + User : "False:nobody:用户不存在", replies.Next());
+            }
+
+            // The server closes the connection; the next check makes a new one.
+            Servers.Reg.Stop();
+            WaitFor(() => !HeldOpen(Servers.Reg.Port));
+            Servers.Reg.Start();
             NewHQManager.GetVerifyAccount(User, Reply);
             Assert.Equal("True:" + User, replies.Next());
-            NewHQManager.GetVerifyAccount("nobody", Reply);
-            Assert.Equal("False:nobody:用户不存在", replies.Next());
+        }
+
+        [Fact]
+        public void CheckWithTheServerDownIsToldSo()
+        {
+            Servers.Reg.Stop();
+            NewHQManager.GetVerifyAccount(User, Reply);
+            Assert.StartsWith("False:注册失败:", replies.Next());
+
+            Servers.Reg.Start();
+            NewHQManager.GetVerifyAccount(User, Reply);
+            Assert.Equal("True:" + User, replies.Next());
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -20,6 +22,7 @@ namespace NewHQData.Tests
         protected const string User = "zhangsan";
         protected const string Password = "123456";
         protected readonly StandInServers Servers;
+        readonly List<TcpListener> listeners = new List<TcpListener>();
 
         protected StandInTest(int tickIntervalMs = 200)
         {
@@ -35,6 +38,7 @@ namespace NewHQData.Tests
         {
             NewHQManager.Logout();
             Servers.Stop();
+            listeners.ForEach(l => l.Stop());
         }
 
         /// <summary>
@@ -107,6 +111,50 @@ namespace NewHQData.Tests
             string md5 = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(Password)));
             other.GetStream().Write(Encoding.UTF8.GetBytes("login " + User + ":" + md5 + "\n"));
             return other;
+        }
+
+        /// <summary>
+        /// Serves one connection at the port in a stand-in's place: takes the first line, writes
+        /// the pieces a moment apart, then closes once the client has, or after half a second.
+        /// </summary>
+        protected void ServeOnce(int port, params byte[][] pieces)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listeners.Add(listener);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using TcpClient client = listener.AcceptTcpClient();
+                listener.Stop();
+                NetworkStream stream = client.GetStream();
+                while (stream.ReadByte() is int b && b != '\n' && b != -1)
+                {
+                }
+                foreach (byte[] piece in pieces)
+                {
+                    stream.Write(piece);
+                    Thread.Sleep(100);
+                }
+                stream.ReadTimeout = 500;
+                try
+                {
+                    while (stream.Read(new byte[256]) > 0)
+                    {
+                    }
+                }
+                catch (IOException)
+                {
+                }
+            });
+        }
+
+        /// <summary>
+        /// Whether this machine still holds a connection to the port open on the client's side.
+        /// </summary>
+        protected static bool HeldOpen(int port)
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Any(c => c.RemoteEndPoint.Port == port && (c.State == TcpState.Established || c.State == TcpState.CloseWait));
         }
 
         protected static void WaitFor(Func<bool> condition)
