@@ -22,7 +22,10 @@ namespace NewHQData
             feedBackFunction = null;
         }
 
-        void Close()
+        /// <summary>
+        /// 关闭连接; bNeedMsgFeedBack false when the caller has had its result already.
+        /// </summary>
+        void Close(bool bNeedMsgFeedBack = true)
         {
             try
             {
@@ -31,7 +34,7 @@ namespace NewHQData
                 isClosed = true;
                 socket.Close();
                 socket = null;
-                if (feedBackFunction != null)
+                if (feedBackFunction != null && bNeedMsgFeedBack)
                 {
                     feedBackFunction(-1, null, "连接断开");
                 }
@@ -65,6 +68,8 @@ namespace NewHQData
 
         void ConnectTimeOut()
         {
+            //the connect still pending is stopped with the socket
+            Close(false);
             this.feedBackFunction(-1, null, "连接超时");
         }
         void OnConnectCallBack(IAsyncResult iar)
@@ -82,7 +87,9 @@ namespace NewHQData
             }catch(Exception e){
                 Util.Log("exception:" + e.Message);
                 Util.Log(e.StackTrace);
-                this.feedBackFunction(-1, null, e.Message);
+                //a connect that timed out was closed and reported already
+                if (tmpsocket == socket)
+                    this.feedBackFunction(-1, null, e.Message);
             }
         }
 
@@ -218,7 +225,7 @@ namespace NewHQData
                         {
                             this.feedBackFunction(1, null, "发现更新包，需要更新");
                         }
-                        Close();
+                        Close(false);
                     }
                 }
                 else
@@ -231,7 +238,9 @@ namespace NewHQData
             {
                 Util.Log(this.ToString() + " exception:" + e.Message);
                 Util.Log(e.StackTrace);
-                if (!this.socket.Connected)
+                // Connected still says true after the server closes the connection (a read of 0
+                // bytes), so that case closes too.
+                if (!this.socket.Connected || !(e is SocketException))
                 {
                     Util.Log(this.ToString() + "连接已经断开");
                     this.Close();
@@ -260,7 +269,12 @@ namespace NewHQData
                         this.totalCount *= 10;
                         this.totalCount += (content[i] - '0');
                     }
-
+                    if (i == count)
+                    {
+                        //长度还没收完，下次接着解析
+                        this.isNewData = true;
+                        return false;
+                    }
 
 
                     if (this.totalCount == 0)
@@ -303,6 +317,9 @@ namespace NewHQData
             {
                 Util.Log("exception ex=" + e.StackTrace);
                 Util.Log(e.StackTrace);
+                //更新包无法处理：告诉调用者，不再等待
+                this.feedBackFunction(-1, null, "更新包错误:" + e.Message);
+                Close(false);
             }
             Util.Log("消息处理完毕");
             return false;
@@ -318,7 +335,8 @@ namespace NewHQData
             int recordstart = 0;
             while( indextmp < content.Length)
             {
-                if (content[indextmp] == ' ')
+                //once the name is read the content follows, even when it starts with a space
+                if (content[indextmp] == ' ' && filname == "")
                 {
                     if (filesize == -1)
                     {
@@ -361,7 +379,7 @@ namespace NewHQData
                 Util.Log("文件名不在数据目录内，忽略:" + fileName);
                 return;
             }
-            var fs = new FileStream(dataDir, FileMode.Create, FileAccess.Write);
+            using var fs = new FileStream(dataDir, FileMode.Create, FileAccess.Write);
             fs.Write(content, 0, content.Length);
             fs.Close();
         }

@@ -46,6 +46,8 @@ namespace NewHQData
         private Byte[] buffer = new Byte[BufferSize];
         //string缓冲区
         StringBuilder sb = new StringBuilder();
+        //keeps the bytes of a character split between two reads until the rest arrives
+        Decoder decoder = Encoding.Default.GetDecoder();
 
         /// <summary>
         /// Scratch copy used only for resumed sends. It is reused for each piece, so only one
@@ -63,7 +65,7 @@ namespace NewHQData
         string Token;
         /// <summary>
         /// Reports the result of login and connection (success flag and message). It is also used
-        /// for connect and receive timeouts.
+        /// for a connect timeout and for a login reply that does not come in time.
         /// </summary>
         NewHQManager.HisQuoteLoginFeedbackCallBack hisQuoteLoginFeedbackCallBack;
 
@@ -199,13 +201,21 @@ namespace NewHQData
                     this.socket.Send(msgcontent, msgcontent.Length, SocketFlags.None);
                     byte[] bytes = new byte[128];
                     this.socket.ReceiveTimeout = 1000;
-                    this.socket.Receive(bytes);//尝试性收取一下
+                    try
+                    {
+                        this.socket.Receive(bytes);//尝试性收取一下
+                    }
+                    catch (SocketException ex)
+                    {
+                        // No answer within the second; the reply is not needed.
+                        Util.Log("exception:" + ex.Message);
+                    }
                 }
                 else
                 {
-                    // The connect did not finish within the wait. The thread is aborted and the
-                    // socket dropped, so a later call can try again.
-                    connectThread.Abort();
+                    // The connect did not finish within the wait. The socket is closed, which
+                    // ends the thread's connect, and dropped, so a later call can try again.
+                    this.socket.Close();
                     connectThread = null;
                     socket = null;
                     // Failure is reported only while the overall login is in progress.
@@ -236,8 +246,15 @@ namespace NewHQData
                 // server's reply.
                 this.isClosed = false;
 
-                // A fresh queue drops any packets left over from an earlier connection.
-                this.tosentpacketQ = new Queue<ToSendPacket>();
+                // A fresh queue drops any packets left over from an earlier connection. Requests
+                // left unanswered there get no reply on this one, so their entries go too.
+                lock (lockObject)
+                {
+                    this.tosentpacketQ = new Queue<ToSendPacket>();
+                    this.tosentHisDataInfo.Clear();
+                }
+                sb.Clear();
+                decoder.Reset();
                 // Login is the first packet on every connection. GetHistoryData refuses to send
                 // until loginsuccessful sets isAuthed.
                 SendData("login " + this.Username + ":" + this.Token);
@@ -407,9 +424,10 @@ namespace NewHQData
                 Util.Log("目前不存在BeginReceive的计数，开始调用BeginReceive");
                 IAsyncResult result = this.socket.BeginReceive(this.buffer, 0, BufferSize, SocketFlags.None,
                     new AsyncCallback(this.ReadCallback), this);
-                // If no data arrives in time, ConnectTimeOut reports a failure through the login
-                // callback.
-                NewHQManager.GoWait(result.AsyncWaitHandle, new TimeOutManager.TimeOutFunction(ConnectTimeOut));
+                // If the login reply does not arrive in time, ConnectTimeOut reports a failure
+                // through the login callback. Once logged in, a quiet connection is no failure.
+                if (!this.isAuthed)
+                    NewHQManager.GoWait(result.AsyncWaitHandle, new TimeOutManager.TimeOutFunction(ConnectTimeOut));
             }
             catch (Exception ex)
             {
@@ -449,7 +467,9 @@ namespace NewHQData
                 if (bytesRead > 0)
                 {
 
-                    string strRead = Encoding.Default.GetString(this.buffer, 0, bytesRead);
+                    char[] chars = new char[decoder.GetCharCount(this.buffer, 0, bytesRead)];
+                    decoder.GetChars(this.buffer, 0, bytesRead, chars, 0);
+                    string strRead = new string(chars);
                     Util.Log("此次读取到的内容为:" + strRead);
                     Util.Log("之前內容的长度为:" + sb.ToString().Length);
                     this.sb.Append(strRead);
@@ -470,7 +490,9 @@ namespace NewHQData
             {
                 Util.Log(this + " exception:" + ex.Message);
                 Util.Log(ex.StackTrace);
-                if (!this.socket.Connected)
+                // Connected still says true after the peer closes the connection (a read of 0
+                // bytes), so that case closes too.
+                if (!this.socket.Connected || !(ex is SocketException))
                 {
                     //对方连接尚未建立或已经断开
                     Util.Log(this + "连接已经断开");
@@ -614,18 +636,22 @@ namespace NewHQData
                     string enddatestring = tmpstring.Substring(0, 8);
                     tmpstring = tmpstring.Substring(9);
                     // Each reply takes the oldest pending request, whether or not it carries rows.
-                    // A reply with no request pending is dropped.
-                    if (this.tosentHisDataInfo.Count > 0)
+                    // A reply with no request pending is dropped. The lock keeps GetHistoryData
+                    // off the queue and the held data meanwhile.
+                    lock (lockObject)
                     {
-                        ToSendHisDataInfoPacket sendhisdatainfopacket = this.tosentHisDataInfo.Dequeue();
-                        if(tmpstring.Length>0)
-                        {    
-                            // The dates come from the reply itself, not from the queued request.
-                            kp = ProcessHistoryData(tmpstring, startdatestring, enddatestring);//处理接受的历史数据
-                            sendhisdatainfopacket.reqCommObj.OnReceiveKLineDataCallBack(kp);
+                        if (this.tosentHisDataInfo.Count > 0)
+                        {
+                            ToSendHisDataInfoPacket sendhisdatainfopacket = this.tosentHisDataInfo.Dequeue();
+                            if(tmpstring.Length>0)
+                            {    
+                                // The dates come from the reply itself, not from the queued request.
+                                kp = ProcessHistoryData(tmpstring, startdatestring, enddatestring);//处理接受的历史数据
+                                sendhisdatainfopacket.reqCommObj.OnReceiveKLineDataCallBack(kp);
+                            }
+                           else
+                                Util.Log("请求合约的Kline数据为空。");
                         }
-                       else
-                            Util.Log("请求合约的Kline数据为空。");
                     }
 
                 }
@@ -758,9 +784,9 @@ namespace NewHQData
                 }
             }
 
-            // Appends the new bars to the stored packet for the same contract, if there is one.
-            // The method still returns the newly parsed packet, while this.kp points at the stored
-            // one.
+            // Adds the new bars to the stored packet for the same contract, if there is one, in
+            // time order. The method still returns the newly parsed packet, while this.kp points
+            // at the stored one.
             for (int i = 0; i < dataCollectionlist.Count; i++)
             {
                 if (dataCollectionlist[i].CodeInfo == kp.codeInfo)
@@ -769,6 +795,7 @@ namespace NewHQData
                     {
                         dataCollectionlist[i].klineDataList.Add(aklinedata);
                     }
+                    dataCollectionlist[i].klineDataList.Sort((a, b) => a.Time.CompareTo(b.Time));
                     slaveExist = true;
                     this.kp = dataCollectionlist[i];
                 }
@@ -780,9 +807,11 @@ namespace NewHQData
                 this.kp = kp;
             }
 
-            // Records the range from this reply on the stored packet.
-            this.kp.Starttime = starttime;
-            this.kp.Endtime = endtime;
+            // Records the range from this reply on the stored packet, widening what it held.
+            if (!slaveExist || String.Compare(starttime, this.kp.Starttime) < 0)
+                this.kp.Starttime = starttime;
+            if (!slaveExist || String.Compare(endtime, this.kp.Endtime) > 0)
+                this.kp.Endtime = endtime;
             return kp;
 
         }
@@ -843,6 +872,9 @@ namespace NewHQData
                         //已请求过的起始时间和结束时间
                         string serverstartdate = this.dataCollectionlist[i].Starttime;
                         string serverenddate = this.dataCollectionlist[i].Endtime;
+                        // The day before the held start: a request that ends there does not fetch the
+                        // held first day again.
+                        string dayBeforeServerStart = DateTime.ParseExact(serverstartdate, "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture).AddDays(-1).ToString("yyyyMMdd");
                         /*判断请求的时间是否在之前某时刻已经请求过的时间段内*/
                         if (String.Compare(serverstartdate, startdate) <= 0 && String.Compare(serverenddate, enddate) >= 0)
                         {
@@ -853,17 +885,19 @@ namespace NewHQData
                         else if (String.Compare(serverstartdate, startdate) > 0 && String.Compare(enddate, serverenddate) > 0)
                         {
                             // 请求的时间段覆盖了已有时间段的两端
-                            //第一段数据的形式historydata code:market:startdate:serverstartdate
+                            //第一段数据的形式historydata code:market:startdate:dayBeforeServerStart
                             //第二段数据
                             DateTime dtServerStartDate = DateTime.ParseExact(serverenddate, "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture);//serverenddate格式yyyyMMdd
                             // The day after the held end. Example: 20200131 gives 20200201.
                             DateTime dtServerEndDate = dtServerStartDate.AddDays(1);
-                            senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + startdate + ":" + serverstartdate;
+                            senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + startdate + ":" + dayBeforeServerStart;
                             senddataString2 = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + dtServerEndDate.ToString("yyyyMMdd") + ":" + enddate;
                         }
-                        else if (String.Compare(serverstartdate, startdate) <= 0 && String.Compare(serverenddate, startdate) >= 0 && String.Compare(serverenddate, enddate) < 0)
+                        else if (String.Compare(serverstartdate, startdate) <= 0 && String.Compare(serverenddate, enddate) < 0)
                         {
                             //终止时间超出已有时间段，则请求已有终止时间次日到请求终止时间的数据
+                            // A start after the held end is asked for from the day after the held
+                            // end as well, so the held range stays without a gap.
                             DateTime dtServerStartDate = DateTime.ParseExact(serverenddate, "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture);//serverenddate格式yyyyMMdd
                             // Example: held 20200101-20200131 and requested 20200115-20200228 give
                             // a request for 20200201 to 20200228.
@@ -872,14 +906,17 @@ namespace NewHQData
                         }
                         else
                         {
-                            //其他情况都发送客户端的起始时间到已有起始时间
-                            senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + startdate + ":" + serverstartdate;
+                            //其他情况都发送客户端的起始时间到已有起始时间的前一天
+                            senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + startdate + ":" + dayBeforeServerStart;
                         }
 
                         reqCi = true;
-                        // The stored range becomes the requested one, even when nothing was sent.
-                        this.dataCollectionlist[i].Starttime = startdate;//更改该合约请求的起始时间
-                        this.dataCollectionlist[i].Endtime = enddate;//更改该合约请求的终止时间
+                        // The stored range grows to take in the requested one, so what was held
+                        // before stays held.
+                        if (String.Compare(startdate, serverstartdate) < 0)
+                            this.dataCollectionlist[i].Starttime = startdate;//更改该合约请求的起始时间
+                        if (String.Compare(enddate, serverenddate) > 0)
+                            this.dataCollectionlist[i].Endtime = enddate;//更改该合约请求的终止时间
                         break;
                     }
                 }

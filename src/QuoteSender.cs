@@ -169,14 +169,16 @@ namespace NewHQData
                          d.codeInfo = reqvalue.codeInfo;
                          commobjlist.AddRange(reqvalue.commObjList);
                      }
-                 }else if(reqCodeInfoDict.ContainsKey(tmpKey2))
+                 }
+                 //一次性快照的请求者也要收到，即使该合约正在主推
+                 if(reqCodeInfoDict.ContainsKey(tmpKey2))
                  {
                      ReqCodeValue reqvalue = reqCodeInfoDict[tmpKey2];
                      d.codeInfo = reqvalue.codeInfo;
                      commobjlist.AddRange(reqvalue.commObjList);
                      reqCodeInfoDict.Remove(tmpKey2);
                  }
-                 else
+                 else if (commobjlist.Count == 0)
                  {
                      Util.Log("错误，未知的合约请求:" + tmpKey);
                  }
@@ -317,6 +319,8 @@ namespace NewHQData
                                 
                                 refv.commObjList.Add(reqCommObj);
                             }
+                            //已经向服务器请求过，不再请求
+                            codeInfoList.RemoveAt(i);
                         }
                         else
                         {
@@ -329,7 +333,8 @@ namespace NewHQData
 
                     Util.Log("过滤后，需要请求的codeInfoList个数为:" + codeInfoList.Count);
                     
-                    retvalue = true;
+                    //true when some contract is still to be requested
+                    retvalue = codeInfoList.Count > 0;
                 }
 
 

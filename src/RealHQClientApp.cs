@@ -276,6 +276,8 @@ namespace NewHQData
 
         public void RequestSnapShot(List<CodeInfo> codeInfoList, CommObj reqCommObj)
         {
+            // A copy, since the QuoteSender takes out what was already requested.
+            codeInfoList = codeInfoList?.ToList();
             if (quoteSender.FilterAndRecord(codeInfoList, reqCommObj, PACKETYPE.UPDATE))
             {
                 SendData("snapshot " + JoinCodes(codeInfoList));
@@ -284,6 +286,7 @@ namespace NewHQData
 
         public void RequestSnapShotPlusUpdate(List<CodeInfo> codeInfoList, CommObj reqCommObj)
         {
+            codeInfoList = codeInfoList?.ToList();
             if (quoteSender.FilterAndRecord(codeInfoList, reqCommObj, PACKETYPE.SNAPSHOT))
             {
                 SendData("subscribe " + JoinCodes(codeInfoList));

@@ -58,6 +58,11 @@ namespace NewHQData.Tests
             Assert.True(NewHQManager.GetHistoryData(IF, "20261105", "20261120", c));
             Assert.Equal(FileBars("20261001", "20261130"), Bars(c.Bars.Next()));
             Assert.Equal(2, Servers.History.Requests.Count);
+
+            // A range wholly after the held one is asked for from the day after the held end.
+            Assert.True(NewHQManager.GetHistoryData(IF, "20261205", "20261211", c));
+            Assert.Equal(FileBars("20261201", "20261211"), Bars(c.Bars.Next()));
+            Assert.Equal("IF2612:CFFEX:20261201:20261211", Servers.History.Requests.Last());
         }
 
         [Fact]
@@ -70,7 +75,27 @@ namespace NewHQData.Tests
             NewHQManager.GetHistoryData(IF, "20261015", "20261211", c);
             Assert.Equal(FileBars("20261015", "20261101"), Bars(c.Bars.Next()));
             Assert.Equal(FileBars("20261201", "20261211"), Bars(c.Bars.Next()));
-            Assert.Equal(new[] { "IF2612:CFFEX:20261015:20261101", "IF2612:CFFEX:20261201:20261211" }, Servers.History.Requests.Skip(1));
+            Assert.Equal(new[] { "IF2612:CFFEX:20261015:20261031", "IF2612:CFFEX:20261201:20261211" }, Servers.History.Requests.Skip(1));
+
+            // All of it is held now, in time order.
+            NewHQManager.GetHistoryData(IF, "20261020", "20261210", c);
+            Assert.Equal(FileBars("20261015", "20261211"), Bars(c.Bars.Next()));
+            Assert.Equal(3, Servers.History.Requests.Count);
+        }
+
+        [Fact]
+        public void RepliesAfterTheServerClosedGoToTheNewRequests()
+        {
+            LoginHistory(NewHQManager.Token);
+            Servers.History.Stop();
+            WaitFor(() => !HeldOpen(Servers.History.Port));
+            // No reply comes for this one.
+            NewHQManager.GetHistoryData(IF, "20261001", "20261031", new Collector());
+
+            Servers.History.Start();
+            Assert.Equal("True:用户验证成功!", LoginHistory(NewHQManager.Token));
+            NewHQManager.GetHistoryData(IF, "20261101", "20261130", c);
+            Assert.Equal(FileBars("20261101", "20261130"), Bars(c.Bars.Next()));
         }
 
         [Fact]

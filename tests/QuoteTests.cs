@@ -84,6 +84,8 @@ namespace NewHQData.Tests
         public void SnapShotGivesOneQuoteEach()
         {
             Assert.Equal("True:行情服务器登录成功", LoginFront());
+            // Another CommObj's pushes of IF leave the one-time quote to come all the same.
+            NewHQManager.RequestSnapShotPlusUpdate(new List<CodeInfo> { IF }, new Collector());
             Collector c = new Collector();
             NewHQManager.RequestSnapShot(new List<CodeInfo> { IF, rb }, c);
             List<RealData> quotes = new List<RealData> { c.Quotes.Next(), c.Quotes.Next() };

@@ -1,3 +1,4 @@
+using System.Text;
 using Xunit;
 
 namespace NewHQData.Tests
@@ -26,6 +27,24 @@ namespace NewHQData.Tests
             {
                 Assert.Equal(File.ReadAllBytes(StubData("update/" + name)), File.ReadAllBytes(Path.Combine(dataDir, name)));
             }
+        }
+
+        [Fact]
+        public void BrokenOrCutOffPackageIsReported()
+        {
+            Servers.Update.Stop();
+            Replies<string> replies = new Replies<string>();
+            // Twelve bytes as said, but the record in them does not start with its size.
+            ServeOnce(Servers.Update.Port, Encoding.UTF8.GetBytes("12 zz name abcd"));
+            NewHQManager.TryUpdate((result, o, msg) => replies.Add(result + ":" + msg), "2.0.0");
+            Assert.StartsWith("0:", replies.Next());
+            Assert.StartsWith("-1:更新包错误", replies.Next());
+
+            // The server closes before the whole package is out.
+            ServeOnce(Servers.Update.Port, Encoding.UTF8.GetBytes("100 abc"));
+            NewHQManager.TryUpdate((result, o, msg) => replies.Add(result + ":" + msg), "2.0.0");
+            Assert.StartsWith("0:", replies.Next());
+            Assert.Equal("-1:连接断开", replies.Next());
         }
 
         [Fact]
