@@ -82,7 +82,7 @@ namespace NewHQData
         {
         }
 
-        private IPEndPoint lastIPEndpint;
+        private IPEndPoint lastIPEndpoint;
         /// <summary>
         /// 连接服务器
         /// </summary>
@@ -96,7 +96,7 @@ namespace NewHQData
             //最好把之前的连接关掉
             this.Close();
 
-            lastIPEndpint = ipendpoint;
+            lastIPEndpoint = ipendpoint;
             this.authServerLoginFeedbackCallBack = function;
             this.authServerDisconnectCallBack = disconnectFunction;
             this.authServerKickoutCallBack = authServerKickOutFunction;
@@ -468,19 +468,19 @@ namespace NewHQData
             try
             {
                 //check  state
-                AuthServerConnector tzSocket = ar.AsyncState as AuthServerConnector;
-                if (!object.ReferenceEquals(tzSocket, this))
+                AuthServerConnector current = ar.AsyncState as AuthServerConnector;
+                if (!object.ReferenceEquals(current, this))
                 {
                     Util.Log("异步发送了数据 错误，AsyncState与当前对象不符合");
                     this.Close();
                     return;
                 }
-                if (tzSocket.socket == null)
+                if (current.socket == null)
                 {
                     Util.Log("错误 current.socket为空");
                     return;
                 }
-                int count = tzSocket.socket.EndSend(ar);
+                int count = current.socket.EndSend(ar);
                 if (count < 0)
                 {
                     Util.Log("异步发送了数据 错误，已经发送的字节数小于0");
@@ -734,7 +734,7 @@ namespace NewHQData
             //sleep 5 sec
             for (int i = 0; i < 3; i++)
             {
-                this.Connect(this.lastIPEndpint, this.authServerLoginFeedbackCallBack,
+                this.Connect(this.lastIPEndpoint, this.authServerLoginFeedbackCallBack,
                     this.authServerDisconnectCallBack, this.authServerKickoutCallBack);
                 Thread.Sleep(5000);
                 if (!isClosed) return;
@@ -936,8 +936,8 @@ namespace NewHQData
                 {
                     string strResult = command.Substring("plugindownloadrights ".Length);
                     Util.Log("用户插件下载权限请求结果:" + strResult);
-                    string[] ss123 = strResult.Split(new char[] { '^' });
-                    if (ss123.Length != 3)
+                    string[] fields = strResult.Split(new char[] { '^' });
+                    if (fields.Length != 3)
                     {//错误的长度
                         if (this.pluginDownloadRightsCallBack != null)
                         {
@@ -946,17 +946,17 @@ namespace NewHQData
                     }
                     else
                     {
-                        string result123 = ss123[0];
-                        string pluginname123 = ss123[1];
-                        string msg123 = ss123[2];
-                        if (result123.ToLower().Equals("true"))
+                        string result = fields[0];
+                        string pluginName = fields[1];
+                        string message = fields[2];
+                        if (result.ToLower().Equals("true"))
                         {
                             Util.Log("用户成功获得插件下载权限");
-                            this.pluginDownloadRightsCallBack(pluginname123, true, msg123);
+                            this.pluginDownloadRightsCallBack(pluginName, true, message);
                         }
                         else
                         {
-                            this.pluginDownloadRightsCallBack(pluginname123, false, msg123);
+                            this.pluginDownloadRightsCallBack(pluginName, false, message);
                         }
                     }
 
@@ -1069,8 +1069,8 @@ namespace NewHQData
                 Util.Log("未发现昵称");
                 return;
             }
-            string usernamestr = nickname.Substring(index + "nickname=".Length);
-            NewHQManager.nickname = usernamestr;
+            string nicknamestr = nickname.Substring(index + "nickname=".Length);
+            NewHQManager.nickname = nicknamestr;
         }
 
         private void ProcessUsername(string username)
@@ -1277,7 +1277,7 @@ namespace NewHQData
         /// <param name="perNum">一页的数量</param>
         /// <param name="num">当前页面</param>
         /// <param name="codeInfo">股票的代码信息</param>
-        public void GetkanZhangDieInfo(int count, int perNum, int num, bool tr, CodeInfo codeInfo, API.KanZhangDieInfoCallBack aKanZhangDieInfoCallBack)
+        public void GetKanZhangDieInfo(int count, int perNum, int num, bool tr, CodeInfo codeInfo, API.KanZhangDieInfoCallBack aKanZhangDieInfoCallBack)
         {
              
             int start = perNum * num;

@@ -615,7 +615,7 @@ namespace NewHQData
             Util.Log("开始请求当前合约所以的预测数据");
             if (authServerConnector != null)
             {
-                authServerConnector.GetkanZhangDieInfo(count, perNum, num, tr,codeInfo, aKanZhangDieInfoCallBack);
+                authServerConnector.GetKanZhangDieInfo(count, perNum, num, tr,codeInfo, aKanZhangDieInfoCallBack);
             }
         }
 
