@@ -622,8 +622,6 @@ namespace NewHQData
                 }
                 else if (command.StartsWith("historydata "))
                 {
-                    string linedatastring = command.Substring("historydata ".Length);//截取历史数据内容
-
                 }
                 else if (command.StartsWith("klinedata "))
                 {
@@ -677,17 +675,17 @@ namespace NewHQData
             KLineDataPacket kp = new KLineDataPacket();
 
             char[] charArr1 = new char[] { ';' };//行
-            string[] thisCOKLineData;
+            string[] klineRows;
 
             string[] thisPriceString;//某合约的历史价格字符串数组
-            thisCOKLineData = linedatastring.Split(charArr1);
-            bool slaveExist = false;
-            foreach (string commJData in thisCOKLineData)
+            klineRows = linedatastring.Split(charArr1);
+            bool packetExists = false;
+            foreach (string klineRow in klineRows)
             {
                 try
                 {
                     char[] charArr2 = new char[] { '|' };//列
-                    thisPriceString = commJData.Split(charArr2);
+                    thisPriceString = klineRow.Split(charArr2);
 
 
                     // The contract is taken from each row; the last parsed row's value is the one
@@ -796,21 +794,21 @@ namespace NewHQData
                         dataCollectionlist[i].klineDataList.Add(aklinedata);
                     }
                     dataCollectionlist[i].klineDataList.Sort((a, b) => a.Time.CompareTo(b.Time));
-                    slaveExist = true;
+                    packetExists = true;
                     this.kp = dataCollectionlist[i];
                 }
             }
 
-            if (!slaveExist)
+            if (!packetExists)
             {
                 dataCollectionlist.Add(kp);
                 this.kp = kp;
             }
 
             // Records the range from this reply on the stored packet, widening what it held.
-            if (!slaveExist || String.Compare(starttime, this.kp.Starttime) < 0)
+            if (!packetExists || String.Compare(starttime, this.kp.Starttime) < 0)
                 this.kp.Starttime = starttime;
-            if (!slaveExist || String.Compare(endtime, this.kp.Endtime) > 0)
+            if (!packetExists || String.Compare(endtime, this.kp.Endtime) > 0)
                 this.kp.Endtime = endtime;
             return kp;
 
@@ -851,7 +849,7 @@ namespace NewHQData
         {
             string senddataString = null;
             string senddataString2 = null;
-            bool reqCi = false;//是否请求过该合约的数据
+            bool requestedBefore = false;//是否请求过该合约的数据
             // Before loginsuccessful, no request is queued, so the request queue and reply order
             // stay aligned.
             if (!isAuthed)
@@ -887,22 +885,22 @@ namespace NewHQData
                             // 请求的时间段覆盖了已有时间段的两端
                             //第一段数据的形式historydata code:market:startdate:dayBeforeServerStart
                             //第二段数据
-                            DateTime dtServerStartDate = DateTime.ParseExact(serverenddate, "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture);//serverenddate格式yyyyMMdd
+                            DateTime dtServerEndDate = DateTime.ParseExact(serverenddate, "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture);//serverenddate格式yyyyMMdd
                             // The day after the held end. Example: 20200131 gives 20200201.
-                            DateTime dtServerEndDate = dtServerStartDate.AddDays(1);
+                            DateTime dayAfterServerEnd = dtServerEndDate.AddDays(1);
                             senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + startdate + ":" + dayBeforeServerStart;
-                            senddataString2 = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + dtServerEndDate.ToString("yyyyMMdd") + ":" + enddate;
+                            senddataString2 = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + dayAfterServerEnd.ToString("yyyyMMdd") + ":" + enddate;
                         }
                         else if (String.Compare(serverstartdate, startdate) <= 0 && String.Compare(serverenddate, enddate) < 0)
                         {
                             //终止时间超出已有时间段，则请求已有终止时间次日到请求终止时间的数据
                             // A start after the held end is asked for from the day after the held
                             // end as well, so the held range stays without a gap.
-                            DateTime dtServerStartDate = DateTime.ParseExact(serverenddate, "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture);//serverenddate格式yyyyMMdd
+                            DateTime dtServerEndDate = DateTime.ParseExact(serverenddate, "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture);//serverenddate格式yyyyMMdd
                             // Example: held 20200101-20200131 and requested 20200115-20200228 give
                             // a request for 20200201 to 20200228.
-                            DateTime dtServerEndDate = dtServerStartDate.AddDays(1);
-                            senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + dtServerEndDate.ToString("yyyyMMdd") + ":" + enddate;
+                            DateTime dayAfterServerEnd = dtServerEndDate.AddDays(1);
+                            senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + dayAfterServerEnd.ToString("yyyyMMdd") + ":" + enddate;
                         }
                         else
                         {
@@ -910,7 +908,7 @@ namespace NewHQData
                             senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + startdate + ":" + dayBeforeServerStart;
                         }
 
-                        reqCi = true;
+                        requestedBefore = true;
                         // The stored range grows to take in the requested one, so what was held
                         // before stays held.
                         if (String.Compare(startdate, serverstartdate) < 0)
@@ -921,7 +919,7 @@ namespace NewHQData
                     }
                 }
 
-                if (!reqCi)//列表中不存在该合约，可能是第一次请求
+                if (!requestedBefore)//列表中不存在该合约，可能是第一次请求
                 {
                     senddataString = "historydata " + codeInfo.Code + ":" + codeInfo.ExchangeCode + ":" + startdate + ":" + enddate;
                 }
