@@ -104,25 +104,25 @@ namespace NewHQData
 
         void ProcessFenshi(Packet p)
         {
-            CodeKey tmpKey = new CodeKey(p.code, p.exchange, PACKETYPE.FENSHI);
+            CodeKey fenshiKey = new CodeKey(p.code, p.exchange, PACKETYPE.FENSHI);
             FenShiDataPacket fenshiPacket = p.data as FenShiDataPacket;
             if(fenshiPacket == null) return;
             List<CommObj> commobjlist = new List<CommObj>();
             try
             {
                 Monitor.Enter(this.lockobject);
-                if (this.reqCodeInfoDict.ContainsKey(tmpKey))
+                if (this.reqCodeInfoDict.ContainsKey(fenshiKey))
                 {
-                    ReqCodeValue reqvalue = reqCodeInfoDict[tmpKey];
+                    ReqCodeValue reqvalue = reqCodeInfoDict[fenshiKey];
                     if (reqvalue != null)
                     {
                         commobjlist.AddRange(reqvalue.commObjList);
-                        reqCodeInfoDict.Remove(tmpKey);
+                        reqCodeInfoDict.Remove(fenshiKey);
                     }
                 }
                 else
                 {
-                    Util.Log("错误，未知的合约请求:" + tmpKey);
+                    Util.Log("错误，未知的合约请求:" + fenshiKey);
                 }
             }
             catch (Exception ex)
@@ -155,15 +155,15 @@ namespace NewHQData
             RealData d = p.data as RealData;
              if(d == null)
                 return;
-             CodeKey tmpKey = new CodeKey(p.code, p.exchange, PACKETYPE.SNAPSHOT);
-             CodeKey tmpKey2 = new CodeKey(p.code, p.exchange, PACKETYPE.UPDATE);
+             CodeKey snapshotKey = new CodeKey(p.code, p.exchange, PACKETYPE.SNAPSHOT);
+             CodeKey updateKey = new CodeKey(p.code, p.exchange, PACKETYPE.UPDATE);
              List<CommObj> commobjlist = new List<CommObj>();
              try
              {
                  Monitor.Enter(this.lockobject);
-                 if (this.reqCodeInfoDict.ContainsKey(tmpKey))
+                 if (this.reqCodeInfoDict.ContainsKey(snapshotKey))
                  {
-                     ReqCodeValue reqvalue = reqCodeInfoDict[tmpKey];
+                     ReqCodeValue reqvalue = reqCodeInfoDict[snapshotKey];
                      if (reqvalue != null)
                      {
                          d.codeInfo = reqvalue.codeInfo;
@@ -171,16 +171,16 @@ namespace NewHQData
                      }
                  }
                  //一次性快照的请求者也要收到，即使该合约正在主推
-                 if(reqCodeInfoDict.ContainsKey(tmpKey2))
+                 if(reqCodeInfoDict.ContainsKey(updateKey))
                  {
-                     ReqCodeValue reqvalue = reqCodeInfoDict[tmpKey2];
+                     ReqCodeValue reqvalue = reqCodeInfoDict[updateKey];
                      d.codeInfo = reqvalue.codeInfo;
                      commobjlist.AddRange(reqvalue.commObjList);
-                     reqCodeInfoDict.Remove(tmpKey2);
+                     reqCodeInfoDict.Remove(updateKey);
                  }
                  else if (commobjlist.Count == 0)
                  {
-                     Util.Log("错误，未知的合约请求:" + tmpKey);
+                     Util.Log("错误，未知的合约请求:" + snapshotKey);
                  }
              }catch(Exception ex)
              {
@@ -233,7 +233,7 @@ namespace NewHQData
             if (codeInfoList == null || reqCommObj == null)
                 return null;
             Util.Log("codeInfoList个数为:" + codeInfoList.Count);
-            List<CodeInfo> retvaule = new List<CodeInfo>();
+            List<CodeInfo> retvalue = new List<CodeInfo>();
             Util.Log("lock");
             try
             {
@@ -254,7 +254,7 @@ namespace NewHQData
                                 if(refv.commObjList.Count == 0)
                                 {
                                     Util.Log("最后一个Commobj了，需要向服务器发送清空主推");
-                                    retvaule.Add(codeInfoList[i]);
+                                    retvalue.Add(codeInfoList[i]);
                                     this.reqCodeInfoDict.Remove(reqkey);
                                 }
                                 else
@@ -282,14 +282,14 @@ namespace NewHQData
             {
                 Util.Log("exception:" + ex.Message);
                 Util.Log(ex.StackTrace);
-                retvaule = null;
+                retvalue = null;
             }
             finally
             {
             }
 
             Util.Log("lock release");
-            return retvaule;
+            return retvalue;
         }
 
         internal bool FilterAndRecord(List<CodeInfo> codeInfoList, CommObj reqCommObj, PACKETYPE packetType)
