@@ -121,8 +121,8 @@ namespace NewHQData
             Util.Log("异步发送了数据:" + this);
             try
             {
-                AutoUpdateReceiever f = ar.AsyncState as AutoUpdateReceiever;
-                if (f != this)
+                AutoUpdateReceiever current = ar.AsyncState as AutoUpdateReceiever;
+                if (current != this)
                 {
                     Util.Log("异步发送了数据 错误，AsyncState与当前对象不符合");
                     Close();
@@ -196,11 +196,10 @@ namespace NewHQData
             if (isClosed == true)
                 return;
 
-            string content = String.Empty;
             try
             {
-                AutoUpdateReceiever tup = ar.AsyncState as AutoUpdateReceiever;
-                if (tup != this)
+                AutoUpdateReceiever current = ar.AsyncState as AutoUpdateReceiever;
+                if (current != this)
                 {
                     Util.Log("异步接收数据 错误，AsyncState与当前对象不符合");
                     Close();
@@ -330,13 +329,13 @@ namespace NewHQData
             int indextmp = 0;
             int filesize = -1;
             int nameindex = 0;
-            string filname = "";
+            string fileName = "";
             byte[] filecontent = null;
             int recordstart = 0;
             while( indextmp < content.Length)
             {
                 //once the name is read the content follows, even when it starts with a space
-                if (content[indextmp] == ' ' && filname == "")
+                if (content[indextmp] == ' ' && fileName == "")
                 {
                     if (filesize == -1)
                     {
@@ -347,16 +346,16 @@ namespace NewHQData
                     }
                     else
                     {
-                        filname = Encoding.Default.GetString(content, nameindex, indextmp - nameindex);
+                        fileName = Encoding.Default.GetString(content, nameindex, indextmp - nameindex);
                     }
                 }
-                else if ( filesize != -1 && filname != "")
+                else if ( filesize != -1 && fileName != "")
                 {
                     Array.Copy(content, indextmp, filecontent, 0, filesize);
                     indextmp += filesize;
-                    SaveFile(filecontent, filname);
+                    SaveFile(filecontent, fileName);
                     filesize = -1;
-                    filname = "";
+                    fileName = "";
                     recordstart = indextmp;
                     continue;
                 }
@@ -373,13 +372,13 @@ namespace NewHQData
                 Directory.CreateDirectory(dataDir);
             }
             string baseDir = Path.GetFullPath(dataDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            dataDir = Path.GetFullPath(Path.Combine(dataDir, fileName));
-            if (!dataDir.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+            string filePath = Path.GetFullPath(Path.Combine(dataDir, fileName));
+            if (!filePath.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
             {
                 Util.Log("文件名不在数据目录内，忽略:" + fileName);
                 return;
             }
-            using var fs = new FileStream(dataDir, FileMode.Create, FileAccess.Write);
+            using var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write);
             fs.Write(content, 0, content.Length);
             fs.Close();
         }
