@@ -23,8 +23,8 @@ namespace NewHQData
         List<string> cachedSendList = new List<string>();
 		NewHQManager.RegFeedbackCallBack regResultFunc = null;
         NewHQManager.AccountbackCallBack UserExistFunc = null;
-        NewHQManager.PhoneMessCallBack MessExistFunc = null;
-        NewHQManager.ResetPassCallBack PassExistFunc = null;
+        NewHQManager.PhoneMessCallBack VerifySmsFunc = null;
+        NewHQManager.ResetPassCallBack ResetPassFunc = null;
 		public RegisterClient()
 		{
 			socket = null;
@@ -68,9 +68,9 @@ namespace NewHQData
                 if (command.StartsWith("verifyaccount "))
                     UserExistFunc?.Invoke(false, null, msg);
                 else if (command.StartsWith("verifysmscode "))
-                    MessExistFunc?.Invoke(false, null, msg);
+                    VerifySmsFunc?.Invoke(false, null, msg);
                 else if (command.StartsWith("resetpwd "))
-                    PassExistFunc?.Invoke(false, null, msg);
+                    ResetPassFunc?.Invoke(false, null, msg);
                 else
                     regResultFunc?.Invoke(false, null, msg);
             }
@@ -338,16 +338,16 @@ namespace NewHQData
                     string[] items = command.Split('|');
                     if (command.Contains("true"))
                     {
-                        if (MessExistFunc != null)
+                        if (VerifySmsFunc != null)
                         {
-                            MessExistFunc(true, null, "验证通过");
+                            VerifySmsFunc(true, null, "验证通过");
                         }
                     }
                     else if (command.Contains("false"))
                     {
-                        if (MessExistFunc != null)
+                        if (VerifySmsFunc != null)
                         {
-                            MessExistFunc(false, null, items[3]);
+                            VerifySmsFunc(false, null, items[3]);
                         }
                     }
                }
@@ -356,16 +356,16 @@ namespace NewHQData
                     string[] items = command.Split('|');
                     if (command.ToLower().Contains("true"))
                     {
-                        if (PassExistFunc != null)
+                        if (ResetPassFunc != null)
                         {
-                            PassExistFunc(true, null, "验证通过");
+                            ResetPassFunc(true, null, "验证通过");
                         }
                     }
                     else if (command.ToLower().Contains("false"))
                     {
-                        if (PassExistFunc != null)
+                        if (ResetPassFunc != null)
                         {
-                            PassExistFunc(false, null, items[3]);
+                            ResetPassFunc(false, null, items[3]);
                         }
                     }
                } 
@@ -444,7 +444,7 @@ namespace NewHQData
             }
             if (socket == null)
             {
-                this.MessExistFunc = callback;
+                this.VerifySmsFunc = callback;
 
                 //socket==null 那么就是长连接断开了并没有重新建立
                 Util.Log("和注册服务器还未连接上，开始连接");
@@ -459,7 +459,7 @@ namespace NewHQData
             }
             else
             {
-                this.MessExistFunc = callback;
+                this.VerifySmsFunc = callback;
                 SendCachedListContent();
             }
             return true;
@@ -473,7 +473,7 @@ namespace NewHQData
             }
             if (socket == null)
             {
-                this.PassExistFunc = callback;
+                this.ResetPassFunc = callback;
 
                 //socket==null 那么就是长连接断开了并没有重新建立
                 Util.Log("和注册服务器还未连接上，开始连接");
@@ -488,7 +488,7 @@ namespace NewHQData
             }
             else
             {
-                this.PassExistFunc = callback;
+                this.ResetPassFunc = callback;
                 SendCachedListContent();
             }
             return true;
@@ -504,8 +504,8 @@ namespace NewHQData
             this.regResultFunc = aRegResultFunc;
             //注册命令="register A(Base64)" A="手机号@密码@验证码@昵称@事件戳(用于判断Action是否过期)"
 
-            string dataNoRole = mobile + "@" + password.Replace("@", "@@") + "@" + verifyCode + "@" + nickname.Replace("@","@@") + "@" +API.GetToken();
-            String dataout = Convert.ToBase64String(Encoding.Default.GetBytes(dataNoRole));
+            string registerData = mobile + "@" + password.Replace("@", "@@") + "@" + verifyCode + "@" + nickname.Replace("@","@@") + "@" +API.GetToken();
+            String dataout = Convert.ToBase64String(Encoding.Default.GetBytes(registerData));
             String command = "register " + dataout;
             
             lock (this.lockobject)
